@@ -298,11 +298,11 @@ namespace Jaltador
             if (p.name != "Board event notice") NastaliqOverlay.Set(text, value);
             return text;
         }
-        void Button(Transform p, string title, float x, float y, float w, float h, Action click, bool primary = false, bool enabled = true)
+        void Button(Transform p, string title, float x, float y, float w, float h, Action click, bool primary = false, bool interactable = true)
         {
             var r = Panel(p, x, y, w, h, primary ? gold : Hex("#214952"));
             var b = r.gameObject.AddComponent<Button>();
-            b.interactable = enabled;
+            b.interactable = interactable;
             var colors = b.colors;
             colors.highlightedColor = Hex("#F7E5B2");
             colors.pressedColor = Hex("#B4CBBE");
@@ -392,7 +392,7 @@ namespace Jaltador
 
         void ChatSticker(Transform parent, int kind, float x, float y, float size)
         {
-            var sticker = Rect("Chat sticker " + kind, parent, x, y, size, size).gameObject.AddComponent<ChatSticker>();
+            var sticker = Rect("Chat sticker " + kind, parent, x, y, size, size).gameObject.AddComponent<GameGlyph>();
             sticker.Kind = kind;
             sticker.raycastTarget = false;
         }
@@ -478,7 +478,7 @@ namespace Jaltador
                 // failure is shown as maintenance rather than as a missing internet connection.
                 using var client = new System.Net.Sockets.TcpClient();
                 System.Threading.Tasks.Task probe = null;
-                try { probe = client.ConnectAsync("203.0.113.10", 443); } catch { }
+                try { probe = client.ConnectAsync(probeHost, probePort); } catch { }
                 var until = Time.realtimeSinceStartup + 5f;
                 while (probe != null && !probe.IsCompleted && Time.realtimeSinceStartup < until) yield return null;
                 // The service counts as reachable only on a finished connect. A timeout, exception

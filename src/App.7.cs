@@ -26,6 +26,9 @@ namespace Jaltador
                     true,true);
             }
 
+            internal bc kd;
+            internal string name;
+
             internal void kg()
             {
                 kd.jy.Send("/api/profile/name",new JObject
@@ -142,6 +145,35 @@ namespace Jaltador
                 // Cleared in finally so the flag drops even if the coroutine is stopped or a step
                 // throws.
                 presenting=false;
+            }
+        }
+
+        private sealed class bc
+        {
+            internal App jy;
+            internal System.Action<JObject> ka;
+        }
+
+        private sealed class ao
+        {
+            internal JArray previous;
+
+            internal bool jc(JToken player)
+            {
+                return B(player,"out")&&
+                    !previous.Any(p=>
+                        S(p,"id")==S(player,"id")&&
+                        B(p,"out"));
+            }
+        }
+
+        private sealed class aq
+        {
+            internal JToken loser;
+
+            internal bool je(JToken player)
+            {
+                return S(player,"id")==S(loser,"id");
             }
         }
     }

@@ -388,3 +388,53 @@ public sealed class Board3D : MonoBehaviour {
     }
 }
 }
+namespace Jaltador {
+using UnityEngine.EventSystems; using UnityEngine.TextCore.LowLevel; using UnityEngine.TextCore.Text; using UnityEngine.UIElements;
+/// <summary>
+/// Sits on the board's viewport and hands the player's pointer input to the board: a tap picks a
+/// tile, a drag pans and the mouse wheel zooms. Board3D.Update reads two-finger pinches itself.
+/// </summary>
+public sealed class BoardSurface : MonoBehaviour, IPointerClickHandler, IDragHandler, IScrollHandler {
+    public Board3D Board;
+    public void OnPointerClick(PointerEventData e) { Board.Pick(e.position); }
+    public void OnDrag(PointerEventData e) { Board.Pan(e.delta); }
+    // Wheel up zooms in: each notch takes 0.5 off the orthographic half-height.
+    public void OnScroll(PointerEventData e) { if (Board.InputEnabled) Board.Zoom(-e.scrollDelta.y*.5f); }
+}
+/// <summary>
+/// Draws one board label in Nastaliq on a UI Toolkit panel, as NastaliqOverlay does for uGUI
+/// text, fitted into maxWidth by maxHeight board units the way FitText fits other labels. The
+/// label's TextMesh is hidden while the Nastaliq label shows.
+/// </summary>
+public sealed class BoardNastaliq : MonoBehaviour {
+    private static UIDocument document; private static FontAsset face;
+    private Board3D board; private Label label; private MeshRenderer mesh; private float width, height; private Vector2 measured;
+    public void Initialize(Board3D board, string value, float maxWidth, float maxHeight, Color color) {
+        this.board=board; width=maxWidth; height=maxHeight; mesh=GetComponent<MeshRenderer>();
+        // One panel serves every board label. It sorts at 0.5, above the page canvas (0) and below
+        // NastaliqOverlay's panel and every modal, so modals cover the board's labels.
+        if (!document) { face=FontAsset.CreateFontAsset(Resources.Load<Font>("Fonts/JaltadorNastaliqUI"),90,9,GlyphRenderMode.SDFAA,2048,2048,AtlasPopulationMode.Dynamic,true); face.fallbackFontAssetTable=new List<FontAsset>{ FontAsset.CreateFontAsset(Resources.Load<Font>("Fonts/Vazirmatn"),90,9,GlyphRenderMode.SDFAA,2048,2048,AtlasPopulationMode.Dynamic,true) };
+            var panel=Instantiate(Resources.Load<PanelSettings>("NastaliqPanel")); panel.name="Board Nastaliq panel"; panel.scaleMode=PanelScaleMode.ConstantPixelSize; panel.sortingOrder=.5f; panel.textSettings=ScriptableObject.CreateInstance<PanelTextSettings>(); panel.textSettings.defaultFontAsset=face;
+            var host=new GameObject("Board Nastaliq labels"); DontDestroyOnLoad(host); document=host.AddComponent<UIDocument>(); document.panelSettings=panel; document.rootVisualElement.pickingMode=PickingMode.Ignore; }
+        label=new Label(value){ pickingMode=PickingMode.Ignore, enableRichText=false, languageDirection=LanguageDirection.RTL };
+        label.style.position=Position.Absolute; label.style.marginLeft=label.style.marginRight=label.style.marginTop=label.style.marginBottom=0; label.style.paddingLeft=label.style.paddingRight=label.style.paddingTop=label.style.paddingBottom=0;
+        label.style.unityTextGenerator=TextGeneratorType.Advanced; label.style.unityFontDefinition=FontDefinition.FromSDFFont(face); label.style.unityTextAlign=TextAnchor.MiddleCenter; label.style.whiteSpace=WhiteSpace.NoWrap; label.style.color=color; label.style.display=DisplayStyle.None;
+        document.rootVisualElement.Add(label);
+    }
+    void LateUpdate() {
+        if (label==null) return;
+        // The label's box is projected edge by edge, so it shows only while the whole box is on the
+        // board's viewport and the camera is on the text's front side (TextMesh faces -forward).
+        Vector3 p=transform.position, right=transform.right*width*.5f, up=transform.up*height*.5f; Vector2 left=default, rightEdge=default, bottom=default, top=default;
+        bool shown = Vector3.Dot(board.TextCameraPosition-p, -transform.forward) > 0 && board.ProjectText(p-right, out left) && board.ProjectText(p+right, out rightEdge) && board.ProjectText(p-up, out bottom) && board.ProjectText(p+up, out top);
+        // The text is measured once at 100 px; the font then scales linearly to fit both sides.
+        if (shown && measured==Vector2.zero && label.panel!=null) { label.style.fontSize=100; measured=label.MeasureTextSize(label.text,0,VisualElement.MeasureMode.Undefined,0,VisualElement.MeasureMode.Undefined); }
+        shown &= measured.x>0 && measured.y>0;
+        if (mesh) mesh.enabled=!shown; label.style.display=shown ? DisplayStyle.Flex : DisplayStyle.None; if (!shown) return;
+        float w=(rightEdge-left).magnitude, h=(top-bottom).magnitude; Vector2 center=(left+rightEdge)*.5f;
+        // UI Toolkit measures y from the top of the screen, so y is flipped.
+        label.style.left=center.x-w*.5f; label.style.top=Screen.height-center.y-h*.5f; label.style.width=w; label.style.height=h; label.style.fontSize=100*Mathf.Min(w/measured.x, h/measured.y);
+    }
+    void OnDestroy() { label?.RemoveFromHierarchy(); }
+}
+}

@@ -101,4 +101,24 @@ namespace Jaltador
             else{Line(v,c+new Vector2(-.4f,-.45f)*r,c+new Vector2(0,-.25f)*r,t);Line(v,c+new Vector2(0,-.25f)*r,c+new Vector2(.4f,-.45f)*r,t);}
         }
     }
+    /// <summary>
+    /// Named values for GameGlyph.Kind: Clock is the clock face, Key the figure leaving through a
+    /// door.
+    /// </summary>
+    public static class GlyphKind{public const int Clock=3;public const int Key=8;}
+    /// <summary>
+    /// The dock's die. Its art is missing, so it draws nothing.
+    /// </summary>
+    public sealed class DockDice:MaskableGraphic
+    {
+        protected override void OnPopulateMesh(VertexHelper v){v.Clear();}
+    }
+    /// <summary>
+    /// The city illustration shown when there is no hero texture. Its art is missing, so it draws
+    /// nothing.
+    /// </summary>
+    public sealed class CityArt:MaskableGraphic
+    {
+        protected override void OnPopulateMesh(VertexHelper v){v.Clear();}
+    }
 }
