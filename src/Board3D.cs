@@ -422,7 +422,6 @@ public sealed class BoardNastaliq : MonoBehaviour {
         document.rootVisualElement.Add(label);
     }
     void LateUpdate() {
-        if (label==null) return;
         // The label's box is projected edge by edge, so it shows only while the whole box is on the
         // board's viewport and the camera is on the text's front side (TextMesh faces -forward).
         Vector3 p=transform.position, right=transform.right*width*.5f, up=transform.up*height*.5f; Vector2 left=default, rightEdge=default, bottom=default, top=default;
@@ -430,7 +429,7 @@ public sealed class BoardNastaliq : MonoBehaviour {
         // The text is measured once at 100 px; the font then scales linearly to fit both sides.
         if (shown && measured==Vector2.zero && label.panel!=null) { label.style.fontSize=100; measured=label.MeasureTextSize(label.text,0,VisualElement.MeasureMode.Undefined,0,VisualElement.MeasureMode.Undefined); }
         shown &= measured.x>0 && measured.y>0;
-        if (mesh) mesh.enabled=!shown; label.style.display=shown ? DisplayStyle.Flex : DisplayStyle.None; if (!shown) return;
+        mesh.enabled=!shown; label.style.display=shown ? DisplayStyle.Flex : DisplayStyle.None; if (!shown) return;
         float w=(rightEdge-left).magnitude, h=(top-bottom).magnitude; Vector2 center=(left+rightEdge)*.5f;
         // UI Toolkit measures y from the top of the screen, so y is flipped.
         label.style.left=center.x-w*.5f; label.style.top=Screen.height-center.y-h*.5f; label.style.width=w; label.style.height=h; label.style.fontSize=100*Mathf.Min(w/measured.x, h/measured.y);

@@ -58,6 +58,17 @@ public sealed class Player : IDisposable
     public static void Press(string caption, float seconds = 20) => Assert.True(Until(() => Device.TapText(caption), seconds), "no button «" + caption + "» on\n" + Device.Dump());
     public static string Token => PlayerPrefs.GetString("session", "");
 
+    /// <summary>The screen point at the centre of what a component draws (the canvas maps world units to pixels).</summary>
+    public static Vector2 Centre(Component c)
+    {
+        var corners = new Vector3[4]; ((RectTransform)c.transform).GetWorldCorners(corners);
+        return (corners[0] + corners[2]) / 2;
+    }
+
+    /// <summary>The active Text on the stage that reads as the given text.</summary>
+    public static UnityEngine.UI.Text TextReading(string text) =>
+        GameObject.Find("Stage canvas").GetComponentsInChildren<UnityEngine.UI.Text>().FirstOrDefault(t => t.gameObject.activeInHierarchy && Device.Read(t) == text);
+
     /// <summary>What the server holds, asked as the signed-in player (or with another token).</summary>
     public JObject Call(string method, string path, JObject body = null, string token = null)
     {

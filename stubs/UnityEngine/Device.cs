@@ -126,9 +126,9 @@ namespace UnityEngine.StandIn
         // The n-th (reading order) visible, interactable input field: its text set (onValueChanged on a change), then onEndEdit.
         public static bool Type(string text, int field = 0)
         {
-            var order = Graphic.DrawOrder();
-            var fields = Selectable.Live.OfType<InputField>().Where(f => Tappable(f, order))
-                .Select(f => (f, e: new Entry { Box = Box(f.transform as RectTransform) })).ToList();
+            var targets = Pointer.Targets();
+            var fields = Selectable.Live.OfType<InputField>().Where(f => Tappable(f, targets))
+                .Select(f => (f, e: new Entry { Box = Pointer.Box(f.transform as RectTransform) })).ToList();
             var sorted = ReadingOrder(fields.Select(x => x.e).ToList());
             if (field < 0 || field >= sorted.Count) return false;
             var input = fields.First(x => x.e == sorted[field]).f;
@@ -141,46 +141,40 @@ namespace UnityEngine.StandIn
 
         static Rect ScreenRect => new Rect(0, 0, UnityEngine.Screen.width, UnityEngine.Screen.height);
 
-        static Rect Box(RectTransform rt)
-        {
-            var c = new Vector3[4];
-            rt.GetWorldCorners(c);
-            float x0 = c.Min(p => p.x), y0 = c.Min(p => p.y), x1 = c.Max(p => p.x), y1 = c.Max(p => p.y);
-            return new Rect(x0, y0, x1 - x0, y1 - y0);
-        }
-
         static Vector2 Centre(RectTransform rt) { var c = new Vector3[4]; rt.GetWorldCorners(c); return (c[0] + c[2]) * .5f; }
 
         // Active and interactable, and a tap at its centre reaches it through the raycast.
-        static bool Tappable(Selectable s, List<Graphic> order)
+        static bool Tappable(Selectable s, List<(Graphic, Rect)> targets)
         {
             if (!s.IsActive() || !s.IsInteractable() || !(s.transform is RectTransform rt)) return false;
             var centre = Centre(rt);
             if (!ScreenRect.Contains(centre)) return false;
-            var hit = Pointer.Raycast(centre, order);
+            var hit = Pointer.Raycast(centre, targets);
             return hit && Pointer.Handler<IPointerClickHandler>(hit.gameObject) == s.gameObject;
         }
 
         // Drawn and not see-through, on the screen and inside its RectMask2D/Mask clips. A text made transparent through its
         // canvas renderer counts when a component beside it (NastaliqOverlay) reports that it draws it (Visible).
-        static bool Visible(Text t)
+        static bool Visible(Text t, out Rect box)
         {
+            box = default;
             if (!t.isActiveAndEnabled || string.IsNullOrEmpty(t.text) || !t.canvas) return false;
+            if (t.canvasRenderer.GetAlpha() <= 0 && !t.GetComponents<MonoBehaviour>().Any(DrawsIt)) return false;
+            box = Pointer.Box(t.rectTransform);
+            if (!box.Overlaps(ScreenRect)) return false;
             float alpha = t.color.a;
+            bool groups = true;
             for (var p = t.transform; p != null; p = p.parent)
             {
-                bool stop = false;
-                foreach (var g in p.GetComponents<CanvasGroup>()) if (g.enabled) { alpha *= g.alpha; stop |= g.ignoreParentGroups; }
-                if (stop) break;
+                bool lastGroups = false;
+                foreach (var c in p.GetComponents<Component>())
+                {
+                    if (c is CanvasGroup g && groups && g.enabled) { alpha *= g.alpha; lastGroups |= g.ignoreParentGroups; }
+                    else if ((c is RectMask2D || c is Mask) && ((Behaviour)c).isActiveAndEnabled && !box.Overlaps(Pointer.Box((RectTransform)p))) return false;
+                }
+                groups &= !lastGroups;
             }
-            if (alpha <= 0) return false;
-            if (t.canvasRenderer.GetAlpha() <= 0 && !t.GetComponents<MonoBehaviour>().Any(DrawsIt)) return false;
-            var box = Box(t.rectTransform);
-            if (!box.Overlaps(ScreenRect)) return false;
-            for (var p = t.transform; p != null; p = p.parent)
-                foreach (var m in p.GetComponents<UIBehaviour>())
-                    if ((m is RectMask2D || m is Mask) && m.isActiveAndEnabled && !box.Overlaps(Box((RectTransform)p))) return false;
-            return true;
+            return alpha > 0;
         }
 
         static bool DrawsIt(MonoBehaviour m) =>
@@ -196,20 +190,22 @@ namespace UnityEngine.StandIn
 
         static List<Entry> Screenful()
         {
-            var order = Graphic.DrawOrder();
-            var buttons = new HashSet<Button>(Selectable.Live.OfType<Button>().Where(b => Tappable(b, order)), ReferenceEqualityComparer.Instance);
+            var targets = Pointer.Targets();
+            var buttons = new HashSet<Button>(Selectable.Live.OfType<Button>().Where(b => Tappable(b, targets)), ReferenceEqualityComparer.Instance);
             var entries = new List<Entry>();
             var captions = buttons.ToDictionary(b => b, b => new List<string>(), ReferenceEqualityComparer.Instance);
-            foreach (var t in order.OfType<Text>().Where(Visible))
+            foreach (var t in Graphic.DrawOrder().OfType<Text>())
             {
+                if (!Visible(t, out var box)) continue;
                 var owner = NearestButton(t.transform);
                 if (owner && captions.TryGetValue(owner, out var caption)) caption.Add(Flat(Read(t)));
-                else entries.Add(new Entry { Box = Box(t.rectTransform), Line = Flat(Read(t)) });
+                else entries.Add(new Entry { Box = box, Line = Flat(Read(t)) });
             }
             foreach (var b in buttons)
             {
-                var caption = captions[b].Count > 0 ? string.Join(" ", captions[b]) : b.name;
-                entries.Add(new Entry { Box = Box(b.transform as RectTransform), Line = caption, Button = b });
+                // A button without text reads as its object's name, or as its icon's for a plain "Panel".
+                var caption = captions[b].Count > 0 ? string.Join(" ", captions[b]) : b.name == "Panel" && b.transform.childCount > 0 ? b.transform.GetChild(0).name : b.name;
+                entries.Add(new Entry { Box = Pointer.Box(b.transform as RectTransform), Line = caption, Button = b });
             }
             return ReadingOrder(entries);
         }

@@ -57,20 +57,40 @@ namespace UnityEngine.EventSystems
     // What EventSystem, GraphicRaycaster and ExecuteEvents do together for one screen point.
     internal static class Pointer
     {
-        // The topmost raycast-target Graphic under the point, among the drawn Graphics of canvases that have an enabled
-        // GraphicRaycaster; order is back to front (Graphic.DrawOrder), so the last hit is on top.
-        internal static Graphic Raycast(Vector2 point, List<Graphic> order = null)
+        // The raycast-target Graphics of canvases that have an enabled GraphicRaycaster, back to front (Graphic.DrawOrder),
+        // each with its screen bounds.
+        internal static List<(Graphic graphic, Rect box)> Targets()
         {
             Canvas.SizeRoots();
-            Graphic top = null;
-            foreach (var g in order ?? Graphic.DrawOrder())
+            var targets = new List<(Graphic, Rect)>();
+            foreach (var g in Graphic.DrawOrder())
             {
-                if (!g || !g.raycastTarget || !g.isActiveAndEnabled) continue;
-                var canvas = g.canvas;
-                var raycaster = canvas ? canvas.GetComponent<GraphicRaycaster>() : null;
-                if (raycaster && raycaster.isActiveAndEnabled && g.Raycast(point, null)) top = g;
+                if (!g.raycastTarget) continue;
+                var raycaster = g.canvas.GetComponent<GraphicRaycaster>();
+                if (raycaster && raycaster.isActiveAndEnabled) targets.Add((g, Box(g.rectTransform)));
             }
-            return top;
+            return targets;
+        }
+
+        // The topmost of those Graphics under the point.
+        internal static Graphic Raycast(Vector2 point, List<(Graphic graphic, Rect box)> targets = null)
+        {
+            targets ??= Targets();
+            for (int i = targets.Count - 1; i >= 0; i--)
+            {
+                var (g, box) = targets[i];
+                if (point.x >= box.xMin && point.x <= box.xMax && point.y >= box.yMin && point.y <= box.yMax && g && g.Raycast(point, null)) return g;
+            }
+            return null;
+        }
+
+        // The screen bounds of a rect (world units are screen pixels on the overlay canvases used here).
+        internal static Rect Box(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            float x0 = c.Min(p => p.x), y0 = c.Min(p => p.y), x1 = c.Max(p => p.x), y1 = c.Max(p => p.y);
+            return new Rect(x0, y0, x1 - x0, y1 - y0);
         }
 
         static bool Accepts(object handler) => !(handler is Behaviour b) || b.isActiveAndEnabled;
