@@ -51,5 +51,10 @@ public class SignInTests
         player.Launch();
         Assert.True(Sees("درود،"), Device.Dump());
         Assert.DoesNotContain("آغاز سفر", Device.Dump());
+        Press("Settings gear");
+        Press("آموزش آغاز بازی");
+        Assert.True(Sees("درود؛ به شهرزاد خوش آمدید"), Device.Dump());
+        Press("رد کردن آموزش");
+        Assert.True(Sees("درود،"), Device.Dump());
     }
 }
