@@ -145,7 +145,7 @@ public sealed partial class App : MonoBehaviour
                 if (prop) { Button(overlay, "ساخت خانه / هتل", 70, 1110, 410, 70, () => PropertyAct("build"), true, IsMyTurn()); Button(overlay, "فروش ساختمان", 500, 1110, 430, 70, () => PropertyAct("sell"), false, IsMyTurn()); }
                 // The unmortgage price is ceil(price × 0.55), e.g. 200 gives 110 and 150 gives 83.
                 // It must match the figure in ConfirmMortgage.
-                Button(overlay, B(deed, "mortgaged") ? "آزادسازی • " + Persian.Digits((int)Math.Ceiling(I(tile, "price") * 0.55)) : "رهن به بانک", 70, 1200, 410, 70, () => ConfirmMortgage(index), false, IsMyTurn());
+                Button(overlay, B(deed, "mortgaged") ? "آزادسازی • " + Persian.Digits((int)Math.Ceiling(I(tile, "price") * 0.55m)) : "رهن به بانک", 70, 1200, 410, 70, () => ConfirmMortgage(index), false, IsMyTurn());
                 Button(overlay, "پیشنهاد معامله", 500, 1200, 430, 70, TradeDialog, false, true);
             }
         }
@@ -157,7 +157,7 @@ public sealed partial class App : MonoBehaviour
         // costs money.
         bool mortgaged = B(room["deeds"] == null ? null : room["deeds"][index.ToString()], "mortgaged");
         if (!mortgaged) { PropertyAct("mortgage"); return; }
-        Modal("آزادسازی رهن", true); int cost = (int)Math.Ceiling(I(board[index], "price") * .55);
+        Modal("آزادسازی رهن", true); int cost = (int)Math.Ceiling(I(board[index], "price") * .55m);
         Label(overlay, "برای آزادسازی «" + S(board[index], "name") + "»، " + Persian.Digits(cost) + " از پول بازی شما کم می\u200Cشود.", 70, 300, 860, 240, 35, ink);
         // Sets selected again because PropertyAct reads it, and another dialog may have changed it
         // since.

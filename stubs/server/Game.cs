@@ -207,6 +207,8 @@ public sealed class Game(Settings settings)
         while (r.Players.Count < 4)
             r.Players.Add(new Player { Id = r.Id + "-bot" + r.Players.Count, Name = free[r.Players.Count], Avatar = rng.Next(48), IsBot = true });
         for (int i = 0; i < r.Players.Count; i++) { r.Players[i].Piece = Content.Pieces[i]; r.Players[i].Cash = Settings.Cash; }
+        // A public table takes its 10-coin entries when it starts, as the search page promises.
+        if (r.Public) foreach (var x in r.Players.Where(x => !x.IsBot)) { Credit(byId[x.Id], -10, "entry:" + r.Id); x.Paid = 10; r.Pot += 10; }
         r.Status = "playing";
         Log(r, r.Solo ? "سفر در " + Content.Cities[r.CityLevel] + " آغاز شد." : "بازی آغاز شد.");
         r.Turn = 0;
@@ -253,8 +255,7 @@ public sealed class Game(Settings settings)
         mode = Mode(mode, "classic");
         if (p.Gold < 10) throw Bad("سکهٔ کافی ندارید.");
         var r = rooms.FirstOrDefault(x => x.Public && x.Status == "lobby" && x.Mode == mode && x.Players.Count < 4) ?? NewRoom(mode, false, true);
-        Credit(p, -10, "entry:" + r.Id);
-        Seat(r, p, 10);
+        Seat(r, p, 0);
         if (r.Players.Count == 4) FillAndStart(r);
     }
 
@@ -334,7 +335,7 @@ public sealed class Game(Settings settings)
 
     // ---- Game end -------------------------------------------------------------------------------
 
-    int Worth(Room r, Player p) => p.Cash + r.Deeds.Where(d => d.Value.Owner == p.Id).Sum(d => T(d.Key).Price + d.Value.Level * Content.BuildCost(T(d.Key)));
+    int Worth(Room r, Player p) => p.Cash + r.Deeds.Where(d => d.Value.Owner == p.Id).Sum(d => (d.Value.Mortgaged ? T(d.Key).Price / 2 : T(d.Key).Price) + d.Value.Level * Content.BuildCost(T(d.Key)));
 
     /// <summary>
     /// The last player standing wins; with no person standing, a quick game's turns played or a
@@ -608,7 +609,7 @@ public sealed class Game(Settings settings)
         int cost = Content.BuildCost(tile);
         if (action == "mortgage" && deed.Mortgaged)
         {
-            int price = (int)Math.Ceiling(tile.Price * 0.55);
+            int price = (int)Math.Ceiling(tile.Price * 0.55m);
             if (me.Cash < price) throw Bad("اعتبار کافی ندارید.");
             me.Cash -= price; deed.Mortgaged = false;
             Log(r, me.Name + " «" + tile.Name + "» را با " + Fa(price) + " اعتبار از رهن آزاد کرد.");
