@@ -144,9 +144,9 @@ namespace Jaltador
                 reason = reason.StartsWith("entry") ? "ورودی بازی" : reason.StartsWith("prize") ? "جایزه بازی" : reason.StartsWith("refund") ? "بازپرداخت" : reason == "daily" ? "هدیه روزانه" : reason == "welcome" ? "هدیه ورود" : reason == "rename" ? "تغییر نام" : reason.StartsWith("avatar-row:") ? "خرید چهره\u200Cها" : reason.StartsWith("province-reward:") ? "پاداش منطقه جدید" : reason.StartsWith("private-create:") ? "ساخت اتاق" : reason.StartsWith("province:") ? "باز کردن منطقه" : "تغییر موجودی";
                 float y = 285 + row * 108;
                 var r = Panel(overlay, 45, y, 910, 96, row % 2 == 0 ? panel : Hex("#204B55"));
-                // A failed parse leaves the default DateTimeOffset, so the row still renders.
-                DateTimeOffset stamp; DateTimeOffset.TryParse(S(e, "at"), out stamp);
-                Label(r, Jalali(stamp), 10, 5, 370, 85, 24, muted, TextAnchor.MiddleCenter);
+                // A failed parse leaves the date blank, so the row still renders.
+                DateTimeOffset stamp; bool dated = DateTimeOffset.TryParse(S(e, "at"), out stamp);
+                Label(r, dated ? Jalali(stamp) : "", 10, 5, 370, 85, 24, muted, TextAnchor.MiddleCenter);
                 Label(r, reason, 390, 5, 340, 85, 27, ink, TextAnchor.MiddleCenter);
                 Label(r, (amount > 0 ? "+" : "") + Persian.Digits(amount), 730, 5, 160, 85, 30, amount > 0 ? Hex("#43E2A0") : Hex("#FF7F8C"), TextAnchor.MiddleCenter);
             }

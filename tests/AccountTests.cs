@@ -19,7 +19,7 @@ public class AccountTests
     public void UpdateWallOffersTheNewVersionAndStopsOldClients()
     {
         using var player = new Player("--latest-code", "17", "--latest-name", "0.9.2");
-        var game = GameOf(player);
+        var game = player.Game;
         player.Launch();
         Assert.True(Sees("نسخه 0.9.2 آماده دریافت است."), Device.Dump());
         Press("دریافت و نصب به‌روزرسانی");
@@ -67,7 +67,7 @@ public class AccountTests
     public void DailyGiftIsClaimedOnceAnIranDayAtMostOnceAMinute()
     {
         using var player = new Player();
-        var game = GameOf(player);
+        var game = player.Game;
         player.SignIn();
         using var gate = new Gate(player.Url);
         var profile = game.Authorize("Bearer " + Token);
@@ -165,10 +165,6 @@ public class AccountTests
 
     static IEnumerator Request(App app, string method, string path, JObject payload, Action<JObject> done, bool announce) =>
         (IEnumerator)typeof(App).GetMethod("Request", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new object[] { method, path, payload, done, announce });
-
-    /// <summary>The player's stand-in server's game (the harness keeps its server private).</summary>
-    static Game GameOf(Player player) =>
-        ((WebApplication)typeof(Player).GetField("server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(player)).Services.GetRequiredService<Game>();
 
     /// <summary>
     /// A front for a stand-in server on its own loopback port: passes requests through, answers 503 to all but the

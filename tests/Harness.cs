@@ -25,6 +25,8 @@ public sealed class Player : IDisposable
     readonly string prefs = Path.GetTempFileName();
     public readonly string Url;
     public App App { get; private set; }
+    /// <summary>The server's game state, for a test that changes its settings or a profile mid-test.</summary>
+    public Jaltador.Server.Game Game => (Jaltador.Server.Game)server.Services.GetService(typeof(Jaltador.Server.Game));
 
     public Player(params string[] serverSettings)
     {
