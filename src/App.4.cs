@@ -161,7 +161,7 @@ public sealed partial class App : MonoBehaviour
         if (liveModal == "endTurn" && !CanFinishTurn()) { CloseModal(); Render(); return; }
         if (room is null || (S(room, "status") != "playing" && S(room, "status") != "lobby")) { CloseModal(); Render(); return; }
         if (liveModal == "purchase" && (room["offered"]?.Type != JTokenType.Integer || I(room, "offered") != selected)) { CloseModal(); Render(); return; }
-        if (liveModal == "property") { Property(selected); return; }
+        if (liveModal == "property") Property(selected);
         if (liveModal == "auction" && room?["auction"] is not JObject) { CloseModal(); Render(); return; }
         if (liveModal == "trade" && room?["trade"] is not JObject) { CloseModal(); Render(); return; }
         // An incoming trade offer opens the response dialog whatever modal is currently open.

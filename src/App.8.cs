@@ -85,7 +85,7 @@ namespace Jaltador
             if (Layout()) { ResizeModal(); Render(); }
             UpdateEnhancements();
             UpdateTurnReminders();
-            NastaliqOverlay.SetModalScope(modalRoot);
+            NastaliqOverlay.SetModalScope(mediaRoot ? mediaRoot : modalRoot);
             // The silent poll keeps the room current; Request drops a read that a newer write or
             // read has overtaken.
             if (token != "" && state != null && !busy && !polling && !updateBlocking && Time.unscaledTime > nextPoll)
