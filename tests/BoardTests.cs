@@ -12,7 +12,7 @@ public class BoardTests
     // Seats this device (u1) and a second person (u2, by HTTP) in a private classic room with two bots; answers u2's token.
     static string PrivateTable(Player player)
     {
-        string other = (string)player.Call("POST", "/api/auth/device", new JObject { ["device"] = "device-2" }, "")["token"];
+        string other = player.Account("device-2");
         var code = (string)player.Call("POST", "/api/rooms", new JObject { ["mode"] = "classic", ["password"] = "" })["room"]["code"];
         player.Call("POST", "/api/rooms/join", new JObject { ["code"] = code, ["password"] = "" }, other);
         return other;
@@ -46,23 +46,15 @@ public class BoardTests
         Engine.Frame();
     }
 
-    static string SoloGame(Player player) => (string)player.Call("POST", "/api/solo", new JObject { ["cityLevel"] = 0, ["mode"] = "survival" })["room"]["id"];
-
     static Board3D Board => GameObject.Find("Persistent 3D board").GetComponent<Board3D>();
 
-    // Where a tile shows on the screen.
-    static Vector2 TileOnScreen(int tile)
-    {
-        Assert.True(Board.ProjectText(Board3D.TilePosition(tile), out var at));
-        return at;
-    }
 
     [Fact]
     public void BoardPansAndZoomsWithinLimitsAndATappedTileOpensItsProperty()
     {
         using var player = new Player();
         player.SignIn();
-        SoloGame(player);
+        player.Solo();
         Assert.True(Sees("نوبت شماست"), Device.Dump());
         Assert.True(Device.Tap(TileOnScreen(1)));
         Assert.True(Sees("مالک: بانک ارزش خرید: ۶۰ اعتبار"), Device.Dump());
@@ -103,7 +95,7 @@ public class BoardTests
     {
         using var player = new Player();
         player.SignIn();
-        string id = SoloGame(player);
+        string id = player.Solo();
         Assert.True(Sees("نوبت شماست"), Device.Dump());
         Assert.True(Device.Tap(TileOnScreen(1)));
         Assert.True(Until(() => GameObject.Find("Place image")), Device.Dump());
@@ -146,7 +138,7 @@ public class BoardTests
     {
         using var player = new Player("--turn-seconds", "40", "--auction-seconds", "20");
         player.SignIn();
-        string id = SoloGame(player);
+        string id = player.Solo();
         Assert.True(Sees("برای تاس ریختن، دکمه وسط پایین صفحه رو بزن."), Device.Dump());
         var room = PlayUntil(player, r => (int)r["turn"] == 0 && (string)r["phase"] == "roll" && (int)r["doubles"] > 0, Token);
         Assert.True(Sees("جفت آوردی! دوباره تاس بریز."), Device.Dump());
@@ -178,7 +170,7 @@ public class BoardTests
     {
         using var player = new Player("--cash", "300", "--auction-seconds", "0");
         player.SignIn();
-        SoloGame(player);
+        player.Solo();
         Assert.True(Sees("نوبت شماست"), Device.Dump());
         var room = PlayUntil(player, r => r["players"].Any(p => p["creditorId"] != null && p["transferredTiles"].Any()), Token);
         var loser = room["players"].First(p => p["creditorId"] != null);
@@ -271,7 +263,7 @@ public class BoardTests
     {
         using var player = new Player();
         player.SignIn();
-        SoloGame(player);
+        player.Solo();
         Assert.True(Sees("نوبت شماست"), Device.Dump());
         var bot = player.State["room"]["players"][1];
         void Offer(float at)

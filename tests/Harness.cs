@@ -83,6 +83,19 @@ public sealed class Player : IDisposable
     }
     public JObject State => Call("GET", "/api/state");
 
+    /// <summary>Signs another device in over HTTP; answers its token.</summary>
+    public string Account(string device) => (string)Call("POST", "/api/auth/device", new JObject { ["device"] = device }, "")["token"];
+
+    /// <summary>Starts a solo game in Tehran over HTTP (as this player, or another token's); answers the room's id.</summary>
+    public string Solo(string mode = "survival", string token = null) => (string)Call("POST", "/api/solo", new JObject { ["cityLevel"] = 0, ["mode"] = mode }, token)["room"]["id"];
+
+    /// <summary>Where the 3D board draws a tile on the screen.</summary>
+    public static Vector2 TileOnScreen(int tile)
+    {
+        Assert.True(GameObject.Find("Persistent 3D board").GetComponent<Board3D>().ProjectText(Board3D.TilePosition(tile), out var at));
+        return at;
+    }
+
     static int ClosedPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();

@@ -33,9 +33,8 @@ public class HomeTests
     static void Surrender(Player player, string token, int games)
     {
         for (int i = 0; i < games; i++)
-            player.Call("POST", $"/api/rooms/{player.Call("POST", "/api/solo", new JObject { ["cityLevel"] = 0, ["mode"] = "survival" }, token)["room"]["id"]}/leave", new JObject(), token);
+            player.Call("POST", $"/api/rooms/{player.Solo(token: token)}/leave", new JObject(), token);
     }
-    static string Account(Player player, string device) => (string)player.Call("POST", "/api/auth/device", new JObject { ["device"] = device })["token"];
 
     [Fact]
     public void TappingAnUnlockedProvinceStartsItsSurvivalSoloGame()
@@ -104,8 +103,8 @@ public class HomeTests
     public void ScoreButtonRanksMeAmongAllPlayersWithMyRowHighlighted()
     {
         using var player = new Player();
-        Surrender(player, Account(player, "rival"), 2);
-        Account(player, "idle");
+        Surrender(player, player.Account("rival"), 2);
+        player.Account("idle");
         AtHome(player);
         Surrender(player, Token, 1);
         player.Launch();

@@ -9,9 +9,7 @@ namespace Jaltador.Tests;
 
 public class RoomTests
 {
-    // A friend on another device, played as HTTP calls: signs in and joins my private room.
-    static string Friend(Player player) => (string)player.Call("POST", "/api/auth/device", new JObject { ["device"] = "device-2" })["token"];
-
+    // A friend on another device, played as HTTP calls, joins my private room.
     static JObject PrivateGame(Player player, string friend, string mode = "classic")
     {
         var code = (string)player.Call("POST", "/api/rooms", new JObject { ["mode"] = mode, ["password"] = "" })["room"]["code"];
@@ -33,7 +31,6 @@ public class RoomTests
         return Act(player, room, "end");
     }
 
-    static string Solo(Player player, string mode) => (string)player.Call("POST", "/api/solo", new JObject { ["cityLevel"] = 0, ["mode"] = mode })["room"]["id"];
 
     // The first sign-in's daily gift (1200 + 50 coins) lands before a Home dialog opens: its answer would close the dialog.
     static void Gifted() => Assert.True(Sees("۱۲۵۰"), Device.Dump());
@@ -113,7 +110,7 @@ public class RoomTests
     public void ChatStickersAreSentByIndexRunOutAndFallFromTheSendersCard()
     {
         using var player = SignedIn();
-        var friend = Friend(player);
+        var friend = player.Account("device-2");
         var room = (string)PrivateGame(player, friend)["id"];
         Assert.True(Sees("نوبت شماست"), Device.Dump());
         Act(player, room, "chat", new JObject { ["amount"] = 4 }, friend);
@@ -141,7 +138,7 @@ public class RoomTests
     public void EventsLogShowsTheNewestEightByAbsoluteSequenceAndPagesBack()
     {
         using var player = SignedIn("--cash", "100000");
-        var id = Solo(player, "survival");
+        var id = player.Solo("survival");
         JObject room;
         do room = (JObject)Turn(player, id)["room"]; while ((int)room["eventSequence"] <= 40);
         var log = (JArray)room["log"];
@@ -168,7 +165,7 @@ public class RoomTests
     public void GameMenuOpensSettingsAndHelpAndSurrenderLeavesTheRoom()
     {
         using var player = SignedIn();
-        var friend = Friend(player);
+        var friend = player.Account("device-2");
         var room = (string)PrivateGame(player, friend)["id"];
         var me = (string)player.State["profile"]["id"];
         Assert.True(Sees("نوبت شماست"), Device.Dump());
@@ -195,7 +192,7 @@ public class RoomTests
     public void ResultsShowEachPlayersReasonWorthAndTurnsAndGoHome()
     {
         using var player = SignedIn("--quick-turns", "1");
-        var id = Solo(player, "quick");
+        var id = player.Solo("quick");
         Assert.True(Sees("نوبت شماست"), Device.Dump());
         var results = Turn(player, id)["room"]["results"];
         Assert.True(Sees("نتیجه بازی"), Device.Dump());
@@ -217,7 +214,7 @@ public class RoomTests
     public void PlayerCardWorthCountsCashDeedsHalfWhenMortgagedAndBuildings()
     {
         using var player = SignedIn("--cash", "100000");
-        var id = Solo(player, "survival");
+        var id = player.Solo("survival");
         var me = (string)player.State["profile"]["id"];
         var board = (JArray)player.State["board"];
         JObject room = null;
@@ -246,7 +243,7 @@ public class RoomTests
     public void EventsPageWithExactlyEightEventsHasNoOtherPage()
     {
         using var player = SignedIn();
-        var friend = Friend(player);
+        var friend = player.Account("device-2");
         var room = (string)PrivateGame(player, friend)["id"];
         for (int i = 0; i < 3; i++) { Act(player, room, "chat", new JObject { ["amount"] = i }); Act(player, room, "chat", new JObject { ["amount"] = i }, friend); }
         player.Call("POST", $"/api/rooms/{room}/leave", new JObject(), friend);
@@ -265,7 +262,7 @@ public class RoomTests
     public void OpenModalClosesWhenTheRoomStopsPlaying()
     {
         using var player = SignedIn("--quick-turns", "0");
-        var friend = Friend(player);
+        var friend = player.Account("device-2");
         var room = (string)PrivateGame(player, friend, "quick")["id"];
         Assert.True(Sees("نوبت شماست"), Device.Dump());
         Press("Chat");

@@ -20,7 +20,7 @@ public class TurnTests
     static Player Solo(params string[] settings)
     {
         var player = new Player(settings).SignIn();
-        player.Call("POST", "/api/solo", new JObject { ["cityLevel"] = 0, ["mode"] = "survival" });
+        player.Solo();
         return player;
     }
 
@@ -70,8 +70,7 @@ public class TurnTests
     static void TapTile(Player p, int tile)
     {
         Ready(p);
-        Assert.True(Board.ProjectText(Board3D.TilePosition(tile), out var point));
-        Assert.True(Device.Tap(point));
+        Assert.True(Device.Tap(TileOnScreen(tile)));
     }
 
     [Fact]
