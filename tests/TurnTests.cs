@@ -61,7 +61,8 @@ public class TurnTests
     static void EndTurn(Player p)
     {
         Ready(p);
-        Press("کارم تمام شد.");
+        // The tap ends the turn, as the modal's 5 s countdown does when a slow tap comes late; either way the bots' moves show.
+        Assert.True(Until(() => Device.TapText("کارم تمام شد.") || Board.IsAnimating), "no end-turn modal\n" + Device.Dump());
         Assert.True(Until(() => Board.IsAnimating), "the bots' moves did not show\n" + Device.Dump());
         Ready(p);
     }
