@@ -389,7 +389,7 @@ public sealed class Board3D : MonoBehaviour {
 }
 }
 namespace Jaltador {
-using UnityEngine.EventSystems; using UnityEngine.TextCore.LowLevel; using UnityEngine.TextCore.Text; using UnityEngine.UIElements;
+using UnityEngine.EventSystems; using UnityEngine.UIElements;
 /// <summary>
 /// Sits on the board's viewport and hands the player's pointer input to the board: a tap picks a
 /// tile, a drag pans and the mouse wheel zooms. Board3D.Update reads two-finger pinches itself.
@@ -407,18 +407,18 @@ public sealed class BoardSurface : MonoBehaviour, IPointerClickHandler, IDragHan
 /// label's TextMesh is hidden while the Nastaliq label shows.
 /// </summary>
 public sealed class BoardNastaliq : MonoBehaviour {
-    private static UIDocument document; private static FontAsset face;
+    private static UIDocument document;
     private Board3D board; private Label label; private MeshRenderer mesh; private float width, height; private Vector2 measured;
     public void Initialize(Board3D board, string value, float maxWidth, float maxHeight, Color color) {
         this.board=board; width=maxWidth; height=maxHeight; mesh=GetComponent<MeshRenderer>();
         // One panel serves every board label. It sorts at 0.5, above the page canvas (0) and below
         // NastaliqOverlay's panel and every modal, so modals cover the board's labels.
-        if (!document) { face=FontAsset.CreateFontAsset(Resources.Load<Font>("Fonts/JaltadorNastaliqUI"),90,9,GlyphRenderMode.SDFAA,2048,2048,AtlasPopulationMode.Dynamic,true); face.fallbackFontAssetTable=new List<FontAsset>{ FontAsset.CreateFontAsset(Resources.Load<Font>("Fonts/Vazirmatn"),90,9,GlyphRenderMode.SDFAA,2048,2048,AtlasPopulationMode.Dynamic,true) };
-            var panel=Instantiate(Resources.Load<PanelSettings>("NastaliqPanel")); panel.name="Board Nastaliq panel"; panel.scaleMode=PanelScaleMode.ConstantPixelSize; panel.sortingOrder=.5f; panel.textSettings=ScriptableObject.CreateInstance<PanelTextSettings>(); panel.textSettings.defaultFontAsset=face;
+        // NastaliqOverlay's face serves them too, so the font atlases are made once.
+        if (!document) { var panel=Instantiate(Resources.Load<PanelSettings>("NastaliqPanel")); panel.name="Board Nastaliq panel"; panel.scaleMode=PanelScaleMode.ConstantPixelSize; panel.sortingOrder=.5f; panel.textSettings=ScriptableObject.CreateInstance<PanelTextSettings>(); panel.textSettings.defaultFontAsset=NastaliqOverlay.Face;
             var host=new GameObject("Board Nastaliq labels"); DontDestroyOnLoad(host); document=host.AddComponent<UIDocument>(); document.panelSettings=panel; document.rootVisualElement.pickingMode=PickingMode.Ignore; }
         label=new Label(value){ pickingMode=PickingMode.Ignore, enableRichText=false, languageDirection=LanguageDirection.RTL };
         label.style.position=Position.Absolute; label.style.marginLeft=label.style.marginRight=label.style.marginTop=label.style.marginBottom=0; label.style.paddingLeft=label.style.paddingRight=label.style.paddingTop=label.style.paddingBottom=0;
-        label.style.unityTextGenerator=TextGeneratorType.Advanced; label.style.unityFontDefinition=FontDefinition.FromSDFFont(face); label.style.unityTextAlign=TextAnchor.MiddleCenter; label.style.whiteSpace=WhiteSpace.NoWrap; label.style.color=color; label.style.display=DisplayStyle.None;
+        label.style.unityTextGenerator=TextGeneratorType.Advanced; label.style.unityFontDefinition=FontDefinition.FromSDFFont(NastaliqOverlay.Face); label.style.unityTextAlign=TextAnchor.MiddleCenter; label.style.whiteSpace=WhiteSpace.NoWrap; label.style.color=color; label.style.display=DisplayStyle.None;
         document.rootVisualElement.Add(label);
     }
     void LateUpdate() {

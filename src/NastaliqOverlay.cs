@@ -81,6 +81,9 @@ document.panelSettings = panel;
 document.rootVisualElement.pickingMode = PickingMode.Ignore;
 }
 
+/// <summary>The Nastaliq face with its numeric fallback, made once for every Nastaliq panel.</summary>
+internal static FontAsset Face { get { EnsurePanel(); return face; } }
+
 public string Diagnostic()
 {
 var assembly = typeof(VisualElement).Assembly;
