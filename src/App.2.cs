@@ -464,9 +464,9 @@ namespace Jaltador
         IEnumerator DiagnoseConnection()
         {
             // Only one probe or connection dialog runs at a time, and the 30 s cool-down set by
-            // the OK button suppresses repeats.
+            // the OK button suppresses repeats; a boot without a state still gets its page back.
             if (connectionDiagnosing || networkDialog) yield break;
-            if (Time.unscaledTime < nextConnectionNotice) yield break;
+            if (Time.unscaledTime < nextConnectionNotice) { if (state == null && !updateBlocking) ConnectionPage(); yield break; }
             connectionDiagnosing = true;
             // The probe hides the loading screen itself because the calling request's finally has
             // not run yet.

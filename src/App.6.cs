@@ -71,7 +71,7 @@ void ChooseAvatar(int id, bool open) {
     AvatarView(overlay, id, 350, 260, 300); Label(overlay, $"هر شش چهره این ردیف با پرداخت {Persian.Digits(price)} سکه باز می‌شوند.", 70, 650, 860, 190, 36, ink);
     // The pay button is enabled only when the profile's gold covers the price. The unlock request
     // still sends the avatar id, so paying also selects it.
-    Button(overlay, "پرداخت و انتخاب چهره", 70, 980, 860, 100, () => Send("/api/profile/avatar", new JObject { ["avatar"] = id, ["unlock"] = true }, s => { Apply(s); AvatarPicker(); }), true, I(state["profile"], "gold") >= price);
+    Button(overlay, "پرداخت و انتخاب چهره", 70, 980, 860, 100, () => Send("/api/profile/avatar", new JObject { ["avatar"] = id, ["unlock"] = true }, s => { Apply(s); AvatarPicker(); }), true, I(state?["profile"], "gold") >= price);
 }
 void NamePicker(int index) {
     Modal("نام‌های شاهنامه • ۱۰ سکه", true);
@@ -80,7 +80,7 @@ void NamePicker(int index) {
     var names = (state?["names"] as JArray) ?? new JArray("رستم", "سهراب", "رودابه", "تهمینه", "گردآفرید", "سیاوش");
     // Each page shows up to 12 names in two columns. Page index starts at name index * 12, and the
     // loop stops early on the last page. The button for the current name is highlighted.
-    for (int index2 = 0; index2 < 12 && index * 12 + index2 < names.Count; index2++) { string name = names[index * 12 + index2].ToString(); Button(overlay, name, 60 + index2 % 2 * 455, 210 + index2 / 2 * 145, 425, 110, new bd { kd = new bc { jy = this, ka = s => { Apply(s); Settings(); } }, name = name }.kf, name == S(state["profile"], "name")); }
+    for (int index2 = 0; index2 < 12 && index * 12 + index2 < names.Count; index2++) { string name = names[index * 12 + index2].ToString(); Button(overlay, name, 60 + index2 % 2 * 455, 210 + index2 / 2 * 145, 425, 110, new bd { kd = new bc { jy = this, ka = s => { Apply(s); Settings(); } }, name = name }.kf, name == S(state?["profile"], "name")); }
     Button(overlay, "قبلی", 60, 1120, 425, 90, () => NamePicker(index - 1), interactable: index > 0);
     // "Next" is enabled only while names remain past this page. For example, with 30 names, pages
     // 0, 1 and 2 exist.

@@ -72,7 +72,7 @@ namespace Jaltador
             {
                 string device;
                 try { device = DeviceKey(); }
-                catch (InvalidOperationException error) { Toast(error.Message); yield break; }
+                catch (InvalidOperationException error) { Welcome(); Toast(error.Message); yield break; }
                 yield return Request("POST", "/api/auth/device", new JObject { ["device"] = device }, s => { RememberLogin(s); Apply(s); });
             }
             else if (token != "") yield return Request("GET", "/api/state", null, Apply);

@@ -54,6 +54,11 @@ public class AccountTests
         Press("باشه");
         Assert.True(Sees("اتصال برقرار نشد"), Device.Dump());
         Assert.DoesNotContain("وضعیت اتصال", Device.Dump());
+        // A retry while the server still fails, within the notice's cool-down: the connection page again, without the modal.
+        int reads = gate.Count("GET /api/state");
+        Press("تلاش دوباره و ادامه بازی");
+        Assert.True(Until(() => gate.Count("GET /api/state") > reads), "the retry asked for no state");
+        Assert.True(Sees("اتصال برقرار نشد"), Device.Dump());
         gate.Down = false;
         Press("تلاش دوباره و ادامه بازی");
         Assert.True(Sees("درود، " + player.State["profile"]["name"]), Device.Dump());

@@ -259,6 +259,23 @@ public class HomeTests
     }
 
     [Fact]
+    public void SettingsBeforeSignInOpenTheNamesAndALockedAvatarRow()
+    {
+        using var player = new Player();
+        player.Launch();
+        Press("Settings gear");
+        Press("تغییر نام • ۱۰ سکه");
+        Assert.True(Sees("نام‌های شاهنامه • ۱۰ سکه"), Device.Dump());
+        Press("بازگشت");
+        Press("Settings gear");
+        Press("انتخاب چهره");
+        Press("Avatar 18");
+        Assert.True(Sees("با پرداخت ۸۰۰ سکه"), Device.Dump());
+        Assert.False(Device.TapText("پرداخت و انتخاب چهره"));
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
     public void AvatarRowPriceInThePickerIsWhatTheUnlockAsks()
     {
         using var player = new Player();

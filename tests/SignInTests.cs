@@ -30,6 +30,7 @@ public class SignInTests
         player.Launch(SystemInfo.unsupportedIdentifier);
         Press("ورود با این دستگاه");
         Assert.True(Sees("شناسه دستگاه در دسترس نیست."), Device.Dump());
+        Assert.True(Sees("ورود با این دستگاه"), Device.Dump());
         Assert.Equal("", Token);
     }
 
