@@ -40,9 +40,9 @@ namespace Jaltador
                 if (payload != null) req.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(payload.ToString()));
                 req.SetRequestHeader("X-App-Version", ClientVersionCode.ToString()); req.SetRequestHeader("Content-Type", "application/json");
                 if (token != "") req.SetRequestHeader("Authorization", "Bearer " + token);
-                // Writes wait at most ClientVersionCode seconds and reads at most 9, and
-                // req.timeout is set as well; whichever limit is hit first ends the request.
-                yield return BoundedRequest(req, write ? ClientVersionCode : 9);
+                // Writes wait at most 16 seconds and reads at most 9, and req.timeout is set as
+                // well; whichever limit is hit first ends the request.
+                yield return BoundedRequest(req, write ? 16 : 9);
                 // The flags are cleared here as well as in finally so that the coroutines started
                 // below, such as DiagnoseConnection or CheckVersion, see the request as finished.
                 // Clearing them twice has no effect.

@@ -32,13 +32,13 @@ namespace Jaltador
                 // cached texture wins and the fresh copy is destroyed, so only one texture per
                 // path is ever kept.
                 if (mediaImages.TryGetValue(path, out cached)) { Destroy(texture); done(cached); yield break; }
-                // The cache holds at most three textures. The first key that is not the picture on
-                // screen is evicted, so the open viewer never loses its texture; if every key
-                // matched, nothing would be removed.
+                // The cache holds at most three textures. The first key that is neither the picture
+                // on screen nor the property thumbnail is evicted, so neither loses its texture; if
+                // every key matched, nothing would be removed.
                 if (mediaImages.Count >= 3)
                 {
                     string old = null;
-                    foreach (var key in mediaImages.Keys) if (key != mediaPath) { old = key; break; }
+                    foreach (var key in mediaImages.Keys) if (key != mediaPath && key != mediaThumbnailPath) { old = key; break; }
                     if (old != null) { Destroy(mediaImages[old]); mediaImages.Remove(old); }
                 }
                 mediaImages[path] = texture;
@@ -58,6 +58,7 @@ namespace Jaltador
 
         IEnumerator MediaThumbnail(RectTransform frame, string path)
         {
+            mediaThumbnailPath = path;
             yield return LoadMediaImage(path, image =>
             {
                 // The thumbnail frame may be destroyed before the download finishes, and a failed

@@ -27,7 +27,7 @@ private float layoutHeight = 1920f;
    readonly Queue<string> eventNotices = new Queue<string>();
 string eventRoom = "";
 readonly Dictionary<string, Texture2D> mediaImages = new Dictionary<string, Texture2D>();
- string mediaRoom = "", mediaPath = "";
+ string mediaRoom = "", mediaPath = "", mediaThumbnailPath = "";
 void Settings() {
     Modal("تنظیمات", true);
     Label(overlay, $"نسخه برنامه: {Application.version}", 70, 620, 860, 65, 30, muted);
@@ -44,7 +44,7 @@ Button(overlay, "آموزش آغاز بازی", 70, 1020, 860, 80, () => { Close
 }
 void AvatarPicker() {
     Modal("چهره‌های ایرانی", true);
-    var rows = (state?["profile"]?["avatarRows"] as JArray) ?? new JArray(0); int current = I(state?["profile"], "avatar");
+    var rows = (state?["profile"]?["avatarRows"] as JArray) ?? new JArray(); int current = I(state?["profile"], "avatar");
     // The grid is fixed at 8 rows of 6 avatars, ids 0 to 47. Here id = row * 6 + index.
     for (int row = 0; row < 8; row++) {
         // A row counts as open only if its index appears in profile.avatarRows. With no profile

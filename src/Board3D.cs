@@ -345,7 +345,7 @@ public sealed class Board3D : MonoBehaviour {
         if(kind=="tax") return 4; if(kind=="jail") return 6; if(kind=="gojail") return 8; return kind=="start"?10:7;
     }
     private Material TransparentArt(string key,Texture2D texture,float alpha){
-        if (materialCache.TryGetValue(key, out Material cached)) return cached;
+        key+="@"+alpha; if (materialCache.TryGetValue(key, out Material cached)) return cached;
         var shader=Resources.Load<Shader>("BoardDecal");
         var m=new Material(shader); m.mainTexture=texture; m.color=new Color(1,1,1,alpha); materials.Add(m); materialCache[key]=m; return m;
     }

@@ -71,7 +71,7 @@ face.fallbackFontAssetTable = new List<FontAsset> { numericFace };
 panel = Object.Instantiate(Resources.Load<PanelSettings>("NastaliqPanel"));
 panel.name = "Nastaliq shaping panel";
 panel.scaleMode = PanelScaleMode.ConstantPixelSize;
-panel.sortingOrder = 1;
+SetModalScope(modalScope);
 panel.textSettings = ScriptableObject.CreateInstance<PanelTextSettings>();
 panel.textSettings.defaultFontAsset = face;
 var host = new GameObject("Nastaliq text overlay");
@@ -174,9 +174,9 @@ label.style.width = Mathf.Max(0, screen.width - padX * 2);
 label.style.height = Mathf.Max(0, screen.height - padY * 2);
 label.style.fontSize = fittedSize;
 label.style.color = new StyleColor(new Color(source.color.r, source.color.g, source.color.b, alpha));
-// Only the first entry re-sorts, once per frame, ordering clips by canvas render depth so the
-// stacking matches uGUI.
-if (entries.Count > 0 && entries[0] == this)
+// Only the first visible entry re-sorts, once per frame, ordering clips by canvas render depth so
+// the stacking matches uGUI.
+if (entries.Find(entry => entry.Visible) == this)
 {
 entries.Sort((x, y) => x.source.canvasRenderer.absoluteDepth.CompareTo(y.source.canvasRenderer.absoluteDepth));
 foreach (var entry in entries) entry.clip.BringToFront();

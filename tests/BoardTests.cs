@@ -97,6 +97,10 @@ public class BoardTests
         player.SignIn();
         string id = player.Solo();
         Assert.True(Sees("نوبت شماست"), Device.Dump());
+        // Tile 27's first picture is cached first, so it is the oldest entry when its own gallery pages on below.
+        Assert.True(Device.Tap(TileOnScreen(27)));
+        Assert.True(Until(() => GameObject.Find("Place image")), Device.Dump());
+        Press("بازگشت");
         Assert.True(Device.Tap(TileOnScreen(1)));
         Assert.True(Until(() => GameObject.Find("Place image")), Device.Dump());
         TapUntil(Centre(GameObject.Find("Place media thumbnail").transform), "Full screen place media");
@@ -122,6 +126,18 @@ public class BoardTests
         Assert.True(Until(() => player.State["room"]["mediaPause"] is JObject), Device.Dump());
         Press("بستن");
         Assert.True(Until(() => player.State["room"]["mediaPause"].Type == JTokenType.Null && !GameObject.Find("Full screen place media")), Device.Dump());
+        // A fourth picture in the three-entry cache leaves the thumbnail under the viewer its texture.
+        Press("بازگشت");
+        Assert.True(Device.Tap(TileOnScreen(27)));
+        Assert.True(Until(() => GameObject.Find("Place image")), Device.Dump());
+        var thumbnail = GameObject.Find("Place image").GetComponent<RawImage>();
+        TapUntil(Centre(GameObject.Find("Place media thumbnail").transform), "Full screen place media");
+        Engine.Frame();
+        Press("بعدی");
+        Assert.True(Until(() => Picture().GetComponent<RawImage>().texture is var shown && shown && shown != thumbnail.texture), Device.Dump());
+        Engine.Frame();
+        Assert.True(thumbnail.texture);
+        Press("بستن");
         // A video item plays in the viewer's player.
         Press("بازگشت");
         Assert.True(Device.Tap(TileOnScreen(29)));
