@@ -80,7 +80,7 @@ void NamePicker(int index) {
     var names = (state?["names"] as JArray) ?? new JArray("رستم", "سهراب", "رودابه", "تهمینه", "گردآفرید", "سیاوش");
     // Each page shows up to 12 names in two columns. Page index starts at name index * 12, and the
     // loop stops early on the last page. The button for the current name is highlighted.
-    for (int index2 = 0; index2 < 12 && index * 12 + index2 < names.Count; index2++) { string name = names[index * 12 + index2].ToString(); Button(overlay, name, 60 + index2 % 2 * 455, 210 + index2 / 2 * 145, 425, 110, new bd { kd = new bc { jy = this, ka = s => { Apply(s); Settings(); } }, name = name }.kf, name == S(state?["profile"], "name")); }
+    for (int slot = 0; slot < 12 && index * 12 + slot < names.Count; slot++) { string name = names[index * 12 + slot].ToString(); Button(overlay, name, 60 + slot % 2 * 455, 210 + slot / 2 * 145, 425, 110, new NameChoice { request = new NameRequest { app = this, done = s => { Apply(s); Settings(); } }, name = name }.Confirm, name == S(state?["profile"], "name")); }
     Button(overlay, "قبلی", 60, 1120, 425, 90, () => NamePicker(index - 1), interactable: index > 0);
     // "Next" is enabled only while names remain past this page. For example, with 30 names, pages
     // 0, 1 and 2 exist.

@@ -11,30 +11,30 @@ namespace Jaltador
 {
     public sealed partial class App : MonoBehaviour
     {
-        private sealed partial class bd
+        private sealed class NameChoice
         {
-            internal void kf()
+            internal void Confirm()
             {
-                kd.jy.Modal("تأیید تغییر نام",true);
-                kd.jy.Label(kd.jy.overlay,
+                request.app.Modal("تأیید تغییر نام",true);
+                request.app.Label(request.app.overlay,
                     "نام شما به «"+name+"» تغییر می\u200Cکند. هزینه: ۱۰ سکه",
                     70f,370f,860f,220f,38,
-                    kd.jy.ink,TextAnchor.MiddleCenter);
-                kd.jy.Button(kd.jy.overlay,"تأیید و پرداخت",
+                    request.app.ink,TextAnchor.MiddleCenter);
+                request.app.Button(request.app.overlay,"تأیید و پرداخت",
                     70f,850f,860f,110f,
-                    kg,
+                    Pay,
                     true,true);
             }
 
-            internal bc kd;
+            internal NameRequest request;
             internal string name;
 
-            internal void kg()
+            internal void Pay()
             {
-                kd.jy.Send("/api/profile/name",new JObject
+                request.app.Send("/api/profile/name",new JObject
                 {
                     ["name"]=name
-                }, kd.ka);
+                }, request.done);
             }
 
         }
@@ -64,7 +64,7 @@ namespace Jaltador
                         next!=null&&
                         S(room,"id")==S(next,"id"))
                     {
-                        ao scope=new ao();
+                        LossCheck scope=new LossCheck();
                         // A changed roll sequence means a new roll happened, so tokens are
                         // animated; the snapshot's board is used when present, else the current
                         // one.
@@ -95,15 +95,15 @@ namespace Jaltador
                             scope.previous!=null&&
                             players!=null)
                         {
-                            foreach(JToken loser in players.Where(scope.jc))
+                            foreach(JToken loser in players.Where(scope.IsNewlyOut))
                             {
-                                aq lossScope=new aq();
+                                LoserMatch lossScope=new LoserMatch();
                                 lossScope.loser=loser;
 
                                 // Cards are named by the player's position in the previous list,
                                 // so the index must come from the old players, not the new.
                                 int index=
-                                    scope.previous.ToList().FindIndex(lossScope.je);
+                                    scope.previous.ToList().FindIndex(lossScope.IsLoser);
 
                                 RectTransform card=
                                     page.Find(
@@ -148,17 +148,17 @@ namespace Jaltador
             }
         }
 
-        private sealed class bc
+        private sealed class NameRequest
         {
-            internal App jy;
-            internal System.Action<JObject> ka;
+            internal App app;
+            internal System.Action<JObject> done;
         }
 
-        private sealed class ao
+        private sealed class LossCheck
         {
             internal JArray previous;
 
-            internal bool jc(JToken player)
+            internal bool IsNewlyOut(JToken player)
             {
                 return B(player,"out")&&
                     !previous.Any(p=>
@@ -167,11 +167,11 @@ namespace Jaltador
             }
         }
 
-        private sealed class aq
+        private sealed class LoserMatch
         {
             internal JToken loser;
 
-            internal bool je(JToken player)
+            internal bool IsLoser(JToken player)
             {
                 return S(player,"id")==S(loser,"id");
             }
