@@ -306,7 +306,7 @@ namespace Jaltador
             // The slider value is split into two non-negative fields: a positive value goes out as
             // "amount" (the proposer pays) and a negative one as "takeCash" (the target pays), so
             // at most one of them is ever non-zero.
-            Button(overlay, "ارسال پیشنهاد • مهلت پاسخ ۱۰ ثانیه", 60, 1150, 880, 100, () => { CloseModal(); string cmd = "trade"; var fields = new JObject(); fields.Add("target", tradeTarget); fields.Add("giveTiles", new JArray(give)); fields.Add("takeTiles", new JArray(take)); fields.Add("amount", Math.Max(0, tradeCash)); fields.Add("takeCash", Math.Max(0, -tradeCash)); Act(cmd, fields); }, true, true);
+            Button(overlay, "ارسال پیشنهاد • مهلت پاسخ ۱۰ ثانیه", 60, 1150, 880, 100, () => { CloseModal(); var fields = new JObject(); fields.Add("target", tradeTarget); fields.Add("giveTiles", new JArray(give)); fields.Add("takeTiles", new JArray(take)); fields.Add("amount", Math.Max(0, tradeCash)); fields.Add("takeCash", Math.Max(0, -tradeCash)); Act("trade", fields); }, true, true);
         }
         string TradeSummary(JObject t)
         {

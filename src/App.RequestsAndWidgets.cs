@@ -386,8 +386,7 @@ namespace Jaltador
             mask.Apply();
             // The 20 px slice borders are larger than the 18 px radius, so sliced stretching never
             // distorts the corners.
-            var sprite = Sprite.Create(mask, new Rect(0, 0, size, size), new Vector2(.5f,.5f), 100, 0, SpriteMeshType.FullRect, new Vector4(20, 20, 20, 20));
-            return sprite;
+            return Sprite.Create(mask, new Rect(0, 0, size, size), new Vector2(.5f,.5f), 100, 0, SpriteMeshType.FullRect, new Vector4(20, 20, 20, 20));
         }
 
         void ChatSticker(Transform parent, int kind, float x, float y, float size)

@@ -93,7 +93,7 @@ void NamePicker(int index) {
            for (int index = 0; index < top.Count; index++) { var item = top[index]; var row = Panel(overlay, 55, 180 + index * 84, 890, 76, S(item, "id") == UserId() ? Hex("#38626B") : panel); AvatarView(row, I(item, "avatar"), 800, 7, 62); Label(row, Persian.Digits(I(item, "rank")), 10, 5, 80, 66, 27, gold); Label(row, S(item, "name"), 105, 5, 485, 66, 29, ink); Label(row, Persian.Digits(I(item, "score")), 595, 5, 180, 66, 30, gold); }
          var self = s["self"];
          Label(overlay, $"رتبه شما: {Persian.Digits(I(self, "rank"))} از {Persian.Digits(I(s, "total"))}", 60, 1050, 880, 70, 32, gold);
-         Label(overlay, $"امتیاز شما از {Persian.Digits((int)Math.Round(((JToken)s).Value<double>("percentile")))}٪ بازیکنان بیشتر است.", 60, 1140, 880, 90, 28, ink);
+         Label(overlay, $"امتیاز شما از {Persian.Digits((int)Math.Round(s.Value<double>("percentile")))}٪ بازیکنان بیشتر است.", 60, 1140, 880, 90, 28, ink);
      }, true)); }
   void ProvinceSelected(int level, bool open) {
     if (open) { Send("/api/solo", new JObject { ["cityLevel"] = level, ["mode"] = "survival" }, Apply); return; }
@@ -126,8 +126,8 @@ void UpdateTurnReminders() {
     if (!DateTimeOffset.TryParse(deadline, out var end)) return;double remaining = (end - DateTimeOffset.UtcNow - serverOffset).TotalSeconds;
     // While play is paused for media or a trade is open, the server's frozen remaining seconds
     // replace the clock-based value.
-    var mediaPause = room["mediaPause"] as JObject; if (mediaPause != null) remaining = ((JToken)mediaPause).Value<double>("remainingTurnSeconds");
-    else if (room["trade"] is JObject trade) remaining = ((JToken)trade).Value<double>("remainingTurnSeconds");
+    var mediaPause = room["mediaPause"] as JObject; if (mediaPause != null) remaining = mediaPause.Value<double>("remainingTurnSeconds");
+    else if (room["trade"] is JObject trade) remaining = trade.Value<double>("remainingTurnSeconds");
  if (playerTurnTimer) SetText(playerTurnTimer, Persian.Digits(Mathf.Max(0, Mathf.CeilToInt((float)remaining))));
     // Reminders wait until no modal, load, media or board animation is active, so they never cover
     // other UI.

@@ -1,4 +1,4 @@
-using System.Collections; using System.Collections.Generic; using Newtonsoft.Json; using Newtonsoft.Json.Linq;
+using System.Collections; using System.Collections.Generic; using System.Linq; using Newtonsoft.Json; using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -167,7 +167,7 @@ public sealed class Board3D : MonoBehaviour {
         UpdateOwnership(room);
         // Deed keys are tile numbers as strings and must parse as ints. An owner id that matches
         // no player gives index 0, so that deed takes the first palette colour.
-        foreach(var kv in (JObject)room["deeds"]) { int tile=int.Parse(kv.Key); int owner=System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Range(0,players.Count), i=>players[i].Value<string>("id")==kv.Value.Value<string>("owner"));
+        foreach(var kv in (JObject)room["deeds"]) { int tile=int.Parse(kv.Key); int owner=Enumerable.Range(0,players.Count).FirstOrDefault(i=>players[i].Value<string>("id")==kv.Value.Value<string>("owner"));
             var m=Mat(Palette[owner%4],.25f,.45f); Shape(PrimitiveType.Cube,buildings,TilePosition(tile)+new Vector3(0,.09f,-.43f),new Vector3(.86f,.045f,.07f),m);
             if (kv.Value.Value<bool>("mortgaged")) foreach (float angle in new[] { 45f, -45f }) { var mark=Shape(PrimitiveType.Cube,buildings,TilePosition(tile)+new Vector3(0,.13f,0),new Vector3(.77f,.025f,.075f),Mat("#EF263D")); mark.localRotation=Quaternion.Euler(0, angle, 0); }
             int lvl=kv.Value.Value<int>("level");
@@ -185,7 +185,7 @@ public sealed class Board3D : MonoBehaviour {
             // The moving player's palette slot comes from their index in this snapshot's players
             // list. An unknown id falls back to index 0 but then finds no piece and skips the
             // walk.
-            string id=snapshot.Value<string>("movingPlayerId"); JArray players=(JArray)snapshot["players"]; int player=System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Range(0,players.Count), i=>players[i].Value<string>("id")==id); Transform piece;
+            string id=snapshot.Value<string>("movingPlayerId"); JArray players=(JArray)snapshot["players"]; int player=Enumerable.Range(0,players.Count).FirstOrDefault(i=>players[i].Value<string>("id")==id); Transform piece;
             if (id!=null&&pieces.TryGetValue(id,out piece)) {
                 // Each path step hops for 0.16 s with a 0.28-unit arc and a step sound. The token
                 // then snaps to the exact end point because the timed loop stops short of t = 1.
