@@ -62,7 +62,8 @@ public class TurnTests
     {
         Ready(p);
         // The tap ends the turn, as the modal's 5 s countdown does when a slow tap comes late; either way the bots' moves show.
-        Assert.True(Until(() => Device.TapText("کارم تمام شد.") || Board.IsAnimating), "no end-turn modal\n" + Device.Dump());
+        // It is made only while App takes it, since the modal may open a few frames after Ready, as a poll is being presented.
+        Assert.True(Until(() => Board.IsAnimating || !Flag(p.App, "busy") && !Flag(p.App, "presenting") && Device.TapText("کارم تمام شد.")), "no end-turn modal\n" + Device.Dump());
         Assert.True(Until(() => Board.IsAnimating), "the bots' moves did not show\n" + Device.Dump());
         Ready(p);
     }
