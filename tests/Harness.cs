@@ -59,7 +59,9 @@ public sealed class Player : IDisposable
     public static bool Sees(string text, float seconds = 20) => Until(() => Device.Dump().Contains(text), seconds);
     /// <summary>Taps a button once App takes taps: it drops an action tapped while a snapshot is being presented.</summary>
     public static void Press(string caption, float seconds = 20) => Assert.True(Until(() => !Presenting() && Device.TapText(caption), seconds), "no button «" + caption + "» on\n" + Device.Dump());
-    static bool Presenting() => UnityEngine.Object.FindFirstObjectByType<App>() is { } app && (bool)typeof(App).GetField("presenting", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(app);
+    static bool Presenting() => UnityEngine.Object.FindFirstObjectByType<App>() is { } app && Flag(app, "presenting");
+    /// <summary>One of App's private bool fields, such as busy or presenting.</summary>
+    public static bool Flag(App app, string name) => (bool)typeof(App).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(app);
     public static string Token => PlayerPrefs.GetString("session", "");
 
     /// <summary>The screen point at the centre of what a component draws (the canvas maps world units to pixels).</summary>

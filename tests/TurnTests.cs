@@ -40,8 +40,6 @@ public class TurnTests
         return room;
     }
 
-    static bool Flag(App app, string name) => (bool)typeof(App).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
-
     /// <summary>Waits until App takes a tap: it drops one made while a request or a presentation is under way.</summary>
     static void Ready(Player p) =>
         Assert.True(Until(() => Board?.IsAnimating != true && !Flag(p.App, "busy") && !Flag(p.App, "presenting")), Device.Dump());
